@@ -1,0 +1,477 @@
+using Ews.Common;
+using Mongoose.Ews.Server.Data;
+using SxL.Common;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SmartConnector.Utilities.EwsServer
+{
+    /// <summary>
+    /// Creates or updates items on the EWS server by alternate id; each method borrows one adapter
+    /// and returns it to the pool when present.
+    /// </summary>
+    public class EwsItemManager
+        : IDisposable
+    {
+        private EwsServerDataAdapter _dataAdapter;
+        
+        public EwsServerDataAdapter DataAdapter
+        {
+            get
+            {
+                // ObjectPool is only used if a method is passed in as a parameter to the constructor
+                if (DataAdapterPool == null)
+                {
+                    // Without a pool every caller shares the single assigned adapter.
+                    return _dataAdapter;
+                }
+
+                // With a pool each read of this property takes a separate adapter, so methods copy
+                // it into a local once and return that same one.
+                return DataAdapterPool.GetObject();
+            }
+            set
+            {
+                _dataAdapter = value;
+            }
+        }
+
+        public ObjectPool<EwsServerDataAdapter> DataAdapterPool { get; set; }
+
+        public EwsItemManager()
+        { }
+
+        public EwsItemManager(Func<EwsServerDataAdapter> createDataAdapater)
+        {
+            DataAdapterPool = new ObjectPool<EwsServerDataAdapter>(createDataAdapater);
+        }
+
+        /// <summary>
+        /// Adds the container when no item has altId; otherwise changes only the fields that differ
+        /// and commits them together.
+        /// </summary>
+        public EwsContainerItem EnsureContainerItem(string altId, string name, string description = null, EwsContainerTypeEnum type = EwsContainerTypeEnum.Folder, EwsContainerItem parent = null)
+        {
+            Logger.LogTrace("EwsItemManager", $"EnsureContainerItem - altId: {altId}, name: {name}, description: {description}, type: {type}, parent: {parent.ToJSON()}");
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            var item = tlocalDataAdapter.ContainerItems.FirstOrDefault(x => x.AlternateId == altId);
+
+            if (item == null)
+            {
+                // Returning here skips PutObject, so a pooled adapter used for an add is not
+                // returned to the pool.
+                return tlocalDataAdapter.AddContainerItem(altId, name, description, type, parent);
+            }
+            // Update existing container
+            tlocalDataAdapter.AutoCommit = false;
+
+            if (item.Name != name)
+            {
+                // Each Modify call returns the item, which is reassigned so later comparisons see
+                // the updated state.
+                item = tlocalDataAdapter.ModifyContainerItemName(item, name);
+            }
+            if (item.Description != description)
+            {
+                item = tlocalDataAdapter.ModifyContainerItemDescription(item, description);
+            }
+            if (item.Type != type)
+            {
+                item = tlocalDataAdapter.ModifyContainerItemType(item, type);
+            }
+            // A null parent leaves the current parent unchanged rather than moving the item to the
+            // root.
+            if (parent != null && item.Parent.AlternateId != parent.AlternateId)
+            {
+                tlocalDataAdapter.ModifyContainerItemParent(item, parent);
+            }
+
+            tlocalDataAdapter.CommitChanges();
+            tlocalDataAdapter.AutoCommit = true;
+
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+            return item;
+        }
+
+        /// <summary>
+        /// Enum changes are limited to the parent; the name is only used when the enum is created.
+        /// </summary>
+        public EwsEnumItem EnsureEnumItem(string altId, string name, EwsContainerItem parent = null)
+        {
+            Logger.LogTrace("EwsItemManager", $"EnsureEnumItem - altId: {altId}, name: {name}, parent: {(parent != null ? parent.AlternateId : "None")}");
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            var item = tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == altId);
+
+            if (item == null)
+            {
+                return tlocalDataAdapter.AddEnumItem(altId, name, parent);
+            }
+            // Update existing enum
+            if (parent != null && item.Parent.AlternateId != parent.AlternateId)
+            {
+                tlocalDataAdapter.ModifyEnumItemParent(item, parent);
+            }
+
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+            return item;
+        }
+
+        /// <summary>
+        /// Adds a value to an existing enum and returns the last value in the enum's list after the
+        /// add.
+        /// </summary>
+        public EwsEnumItemValue EnsureEnumValueItem(string altId, int value, string text, string enumItemAltId)
+        {
+            Logger.LogTrace("EwsItemManager", $"EnsureEnumValueItem - Parent enum: {enumItemAltId}, altId: {altId}, value: {value}, text: {text}");
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            if (tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumItemAltId) != null)
+            {
+                // The adapter goes back to the pool before it is used below, so another caller may
+                // take it at the same time.
+                DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+                return tlocalDataAdapter.ModifyEnumItemAddValue(enumItemAltId, text, value).Values.Last();
+            }
+
+            Logger.LogTrace("EwsItemManager", $"Could not find specified enum item, therefore, no enum item values were added");
+
+            // When the enum is missing, a new empty value object is returned instead of null and
+            // nothing is written.
+            return new EwsEnumItemValue();
+        }
+
+        /// <summary>
+        /// Adds the value item when missing, otherwise updates each differing property within one
+        /// commit.
+        /// </summary>
+        public EwsValueItem EnsureValueItem(string altId, string name, string description = null, EwsValueTypeEnum type = EwsValueTypeEnum.Double, EwsValueWriteableEnum writeable = EwsValueWriteableEnum.ReadOnly, EwsValueForceableEnum forceable = EwsValueForceableEnum.NotForceable, EwsValueStateEnum state = EwsValueStateEnum.Good, string unit = null, string enumId = null, EwsContainerItem parent = null)
+        {
+            Logger.LogTrace("EwsItemManager", $"EnsureValueItem - altId: {altId}, name: {name}, description: {description}, type: {type}, writeable: {writeable}, forceable: {forceable}, state: {state}, unit: {unit}, enumId: {enumId}, parent: {(parent != null ? parent.AlternateId : "None")}");
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            var item = tlocalDataAdapter.ValueItems.FirstOrDefault(x => x.AlternateId == altId);
+            // Looked up up front because it is needed only on the update path to relink the enum.
+            var enumItem = tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumId);
+
+            if (item == null)
+            {
+                // On creation the enum argument is passed as null, so enumId has no effect until a
+                // later update.
+                return tlocalDataAdapter.AddValueItem(altId, name, description, type, writeable, forceable, state, unit, parent, null);
+            }
+            // Update existing value
+            tlocalDataAdapter.AutoCommit = false;
+
+            if (item.Name != name)
+            {
+                item = tlocalDataAdapter.ModifyValueItemName(item, name);
+            }
+            if (item.Description != description)
+            {
+                item = tlocalDataAdapter.ModifyValueItemDescription(item, description);
+            }
+            if (item.Type != type)
+            {
+                item = tlocalDataAdapter.ModifyValueItemType(item, type);
+            }
+            if (item.Writeable != writeable)
+            {
+                item = tlocalDataAdapter.ModifyValueItemWriteable(item, writeable);
+            }
+            if (item.Forceable != forceable)
+            {
+                item = tlocalDataAdapter.ModifyValueItemForceable(item, forceable);
+            }
+            if (item.State != state)
+            {
+                item = tlocalDataAdapter.ModifyValueItemState(item, state);
+            }
+            if (item.Unit != unit)
+            {
+                item = tlocalDataAdapter.ModifyValueItemUnit(item, unit);
+            }
+            // Changes the enum only for items that already have one and only when the target enum
+            // exists.
+            if (item.Enum != null && item.Enum.AlternateId != enumId && enumItem != null)
+            {
+                item = tlocalDataAdapter.ModifyValueItemEnum(item, enumItem);
+            }
+            if (parent != null && item.Parent.AlternateId != parent.AlternateId)
+            {
+                item = tlocalDataAdapter.ModifyValueItemParent(item, parent);
+            }
+
+            tlocalDataAdapter.CommitChanges();
+            tlocalDataAdapter.AutoCommit = true;
+
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+            return item;
+        }
+
+        /// <summary>
+        /// History creation passes true for the adapter's flag; updates cover name, description and
+        /// parent only.
+        /// </summary>
+        public EwsHistoryItem EnsureHistoryItem(string altId, string name, string description, EwsValueItem valueItem, EwsContainerItem parent = null)
+        {
+            Logger.LogTrace("EwsItemManager", $"EnsureHistoryItem - altId: {altId}, name: {name}, description: {description}, valueItem: {(valueItem != null ? valueItem.AlternateId : "None")}, parent: {(parent != null ? parent.AlternateId : "None")}");
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            var item = tlocalDataAdapter.HistoryItems.FirstOrDefault(x => x.AlternateId == altId);
+
+            if (item == null)
+            {
+                return tlocalDataAdapter.AddHistoryItem(altId, name, description, valueItem, true, parent);
+            }
+            // Update existing history
+            tlocalDataAdapter.AutoCommit = false;
+
+            if (item.Name != name)
+            {
+                item = tlocalDataAdapter.ModifyHistoryItemName(item, name);
+            }
+            if (item.Description != description)
+            {
+                item = tlocalDataAdapter.ModifyHistoryItemDescription(item, description);
+            }
+            if (parent != null && item.Parent.AlternateId != parent.AlternateId)
+            {
+                tlocalDataAdapter.ModifyHistoryItemParent(item, parent);
+            }
+
+            tlocalDataAdapter.CommitChanges();
+            tlocalDataAdapter.AutoCommit = true;
+
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+            return item;
+        }
+
+        /// <summary>
+        /// The transition model and value item are used only on creation; updates cover name,
+        /// description and parent.
+        /// </summary>
+        public EwsAlarmItem EnsureAlarmItem(string altId, string name, string description = null, EwsValueItem valueItem = null, EwsContainerItem parent = null, AlarmTransitionModel alarmTransitionModel = AlarmTransitionModel.Generic)
+        {
+            Logger.LogTrace("EwsItemManager", $"EnsureAlarmItem - altId: {altId}, name: {name}, description: {description}, valueItem: {(valueItem != null ? valueItem.AlternateId : "None")}, parent: {(parent != null ? parent.AlternateId : "None")}, alarmTransitionModel: {alarmTransitionModel}");
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            var item = tlocalDataAdapter.AlarmItems.FirstOrDefault(x => x.AlternateId == altId);
+
+            if (item == null)
+            {
+                return tlocalDataAdapter.AddAlarmItem(altId, name, description, valueItem, alarmTransitionModel, parent);
+            }
+            // Update existing alarm
+            tlocalDataAdapter.AutoCommit = false;
+
+            if (item.Name != name)
+            {
+                item = tlocalDataAdapter.ModifyAlarmItemName(item, name);
+            }
+            if (item.Description != description)
+            {
+                item = tlocalDataAdapter.ModifyAlarmItemDescription(item, description);
+            }
+            if (parent != null && item.Parent.AlternateId != parent.AlternateId)
+            {
+                item = tlocalDataAdapter.ModifyAlarmItemParent(item, parent);
+            }
+
+            tlocalDataAdapter.CommitChanges();
+            tlocalDataAdapter.AutoCommit = true;
+
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+            return item;
+        }
+
+        /// <summary>
+        /// Evaluated on every read, so each use calls EnsureAlarmEventType and takes its own
+        /// adapter.
+        /// </summary>
+        private EwsAlarmEventType _defaultAlarmEventType => EnsureAlarmEventType("Default AlarmEvent Type", "Default Alarm Event Type");
+
+        /// <summary>
+        /// Alarm event types are matched by name, not by an alternate id.
+        /// </summary>
+        public EwsAlarmEventType EnsureAlarmEventType(string name, string description)
+        {
+            Logger.LogTrace("EwsItemManager", $"EnsureAlarmEventType - name: {name}, description: {description}");
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            var item = tlocalDataAdapter.AlarmEventTypes.FirstOrDefault(x => x.Name == name);
+
+            if (item == null)
+            {
+                return tlocalDataAdapter.AddAlarmEventType(name, description);
+            }
+            else if (item.Description != description)
+            {
+                item = tlocalDataAdapter.ModifyAlarmEventTypeDescription(item, description);
+            }
+
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+            return item;
+        }
+
+        /// <summary>
+        /// An alarm already in the requested state is returned unchanged and no event is recorded.
+        /// </summary>
+        public EwsAlarmItem CreateAlarmEvent(EwsAlarmItem alarmItem, EwsAlarmStateEnum state, string message = "Generic Alarm", int priority = 100, EwsAlarmEventType type = null)
+        {
+            Logger.LogTrace("EwsItemManager", $"CreateAlarmEvent - alarmItem: {alarmItem.AlternateId}, state: {state}, message: {message}, priority: {priority}, type: {type?.Name}");
+
+            if (alarmItem.State == state)
+            {
+                return alarmItem;
+            }
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            EwsAlarmItem result;
+
+            // Acknowledged, Active and Ready have dedicated adapter calls; any other state goes
+            // through the generic state change.
+            switch (state)
+            {
+                case EwsAlarmStateEnum.Acknowledged:
+                    // Without a type the default event type is used, which is created on the
+                    // server if it does not exist yet.
+                    result = tlocalDataAdapter.AcknowledgeAlarmItem(alarmItem, message, type ?? _defaultAlarmEventType, priority);
+                    break;
+                case EwsAlarmStateEnum.Active:
+                    result = tlocalDataAdapter.ActivateAlarmItem(alarmItem, message, type ?? _defaultAlarmEventType, priority);
+                    break;
+                case EwsAlarmStateEnum.Ready:
+                    result = tlocalDataAdapter.ResetAlarmItem(alarmItem, message, type ?? _defaultAlarmEventType, priority);
+                    break;
+                default:
+                    result = tlocalDataAdapter.ModifyAlarmItemState(alarmItem, state, message, type: type ?? _defaultAlarmEventType, priority: priority);
+                    break;
+            }
+
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+            return result;
+        }
+
+        /// <summary>
+        /// Deletes notifications for every given subscription, but deletes only the subscriptions
+        /// whose status is not Connected.
+        /// </summary>
+        public void DeleteSubscriptionNotifications(IEnumerable<EwsSubscription> subscriptions = null)
+        {
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            try
+            {
+                Logger.LogTrace("EwsItemManager", $"DeleteSubscriptionNotifications");
+
+                tlocalDataAdapter.AutoCommit = false;
+
+                if (subscriptions == null)
+                {
+                    // Materialised before the deletes so the server collection is not enumerated
+                    // while it changes.
+                    subscriptions = tlocalDataAdapter.Subscriptions.ToList();
+                }
+
+                // Listed once so the count check and the filter below do not enumerate the source
+                // again.
+                var tsubscriptions = subscriptions as IList<EwsSubscription> ?? subscriptions.ToList();
+                foreach (var tsubscription in tsubscriptions)
+                {
+                    tlocalDataAdapter.DeleteNotifications(tsubscription);
+                }
+                // An empty list skips the subscription delete call entirely.
+                if (tsubscriptions.Count > 0)
+                {
+                    tlocalDataAdapter.DeleteSubscription(tsubscriptions.Where(a => a.Status != EwsSubscriptionStatusEnum.Connected).ToList());
+                }
+
+                tlocalDataAdapter.CommitChanges();
+                tlocalDataAdapter.AutoCommit = true;
+            }
+            catch (System.Data.SqlClient.SqlException)
+            {
+            }
+
+            // Reached after a swallowed SQL error too, so the adapter is still returned with
+            // auto-commit left off.
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+        }
+
+        /// <summary>
+        /// A null container list applies the state to every value item on the server; otherwise
+        /// only to the direct value items of the given containers.
+        /// </summary>
+        public void SetValueItemsState(EwsValueStateEnum valueState, IEnumerable<EwsContainerItem> containerItems = null)
+        {
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            tlocalDataAdapter.AutoCommit = false;
+
+            if (containerItems == null)
+            {
+                foreach (var valueItem in tlocalDataAdapter.ValueItems.ToList())
+                {
+                    tlocalDataAdapter.ModifyValueItemState(valueItem.AlternateId, valueState);
+                }
+            }
+            else
+            {
+                foreach (var containerItem in containerItems.ToList())
+                {
+                    foreach (var valueItem in containerItem.ValueItems.ToList())
+                    {
+                        tlocalDataAdapter.ModifyValueItemState(valueItem.AlternateId, valueState);
+                    }
+                }
+            }
+            tlocalDataAdapter.CommitChanges();
+            tlocalDataAdapter.AutoCommit = true;
+
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+        }
+
+        public EwsValueItem SetValueItemValue(string altId, object value, EwsValueStateEnum valueState = EwsValueStateEnum.Good)
+        {
+            Logger.LogTrace("EwsItemManager", $"SetValueItemValue - altId: {altId}, value: {value}, state: {valueState}");
+
+            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+
+            // The dynamic cast makes the overload of ModifyValueItemValue be picked at run time
+            // from the value's actual type; a type with no matching overload throws then.
+            var result = tlocalDataAdapter.ModifyValueItemValue(altId, (dynamic)value, valueState);
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
+
+            return result;
+        }
+
+        /// <summary>
+        /// Disposes both the directly assigned adapter and every adapter currently in the pool.
+        /// </summary>
+        public void Dispose()
+        {
+            _dataAdapter?.Dispose();
+            DataAdapterPool?.Dispose();
+        }
+    }
+}
