@@ -36,9 +36,9 @@ namespace SmartConnector.Utilities.Maintenance
             }
             finally
             {
-                // Disposes the adapter even after an exception, since the manager built here holds
-                // no pool.
-                EwsItemManager.DataAdapter?.Dispose();
+                // Disposes the adapter even after an exception; the manager built here holds that
+                // same adapter, and without a server there is none.
+                DataAdapter?.Dispose();
             }
 
             return Prompts;
