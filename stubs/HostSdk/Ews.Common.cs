@@ -1,7 +1,7 @@
 // Stand-in for the host's SDK (Ews.Common): the EWS enums the project uses.
 namespace Ews.Common
 {
-    public enum EwsContainerTypeEnum { Folder, Structure }
+    public enum EwsContainerTypeEnum { Folder }
 
     public enum EwsValueTypeEnum { Boolean, Double, String }
 

@@ -7,7 +7,7 @@ using Mongoose.Common;
 
 namespace Mongoose.Common
 {
-    public enum PromptSeverity { MayContinue, MayNotContinue }
+    public enum PromptSeverity { MayNotContinue }
 
     public class Prompt
     {
