@@ -42,6 +42,7 @@ namespace SmartConnector.Tests
                 var accept = _listener.AcceptSocketAsync();
                 Assert.True(accept.Wait(Wait));
                 _socket = accept.Result;
+                _received = "";
                 _socket.ReceiveTimeout = (int)Wait.TotalMilliseconds;
             }
 

@@ -22,8 +22,9 @@ namespace SmartConnector.Tests
             var manager = Manager();
             var floor = manager.EnsureContainerItem("Floor1", "Floor 1");
             var room = manager.EnsureContainerItem("Room101", "Room 101", parent: floor);
-            var value = manager.EnsureValueItem("Temp", "Temperature", unit: "C", parent: room);
             var enumItem = manager.EnsureEnumItem("Modes", "Modes", room);
+            var value = manager.EnsureValueItem("Temp", "Temperature", unit: "C", parent: room);
+            var mode = manager.EnsureValueItem("Mode", "Mode", enumId: "Modes", parent: room);
             var history = manager.EnsureHistoryItem("TempLog", "Log", null, value, room);
             var alarm = manager.EnsureAlarmItem("TempHigh", "High", valueItem: value, parent: room);
 
@@ -33,7 +34,7 @@ namespace SmartConnector.Tests
 
             var floor2 = manager.EnsureContainerItem("Floor2", "Floor 2");
             manager.EnsureContainerItem("Room101", "Room 101a", parent: floor2);
-            manager.EnsureValueItem("Temp", "Temperature 1", type: EwsValueTypeEnum.String, unit: "C", parent: floor2);
+            manager.EnsureValueItem("Temp", "Temperature 1", type: EwsValueTypeEnum.String, unit: "C", enumId: "Modes", parent: floor2);
             manager.EnsureEnumItem("Modes", "Other name", floor2);
             manager.EnsureHistoryItem("TempLog", "Log 1", "Hourly", value, floor2);
             manager.EnsureAlarmItem("TempHigh", "High 1", parent: floor2);
@@ -41,9 +42,11 @@ namespace SmartConnector.Tests
             Assert.All(new EwsItem[] { room, value, enumItem, history, alarm }, x => Assert.Equal("Floor2", x.Parent.AlternateId));
             Assert.Equal(("Temperature 1", EwsValueTypeEnum.String, "C", "Modes", "Log 1", "Hourly", "High 1"), (value.Name, value.Type, value.Unit, enumItem.Name, history.Name, history.Description, alarm.Name));
             Assert.Equal(3, _adapter.ContainerItems.Count());
-            Assert.Single(_adapter.ValueItems);
+            Assert.Equal(2, _adapter.ValueItems.Count());
+            Assert.All(new[] { value, mode }, x => Assert.Same(enumItem, x.Enum));
 
             Assert.Equal("Eco", manager.EnsureEnumValueItem("Eco", 1, "Eco", "Modes").Text);
+            Assert.Same(enumItem.Values[0], manager.EnsureEnumValueItem("Eco", 1, "Eco", "Modes"));
             Assert.Null(manager.EnsureEnumValueItem("Off", 2, "Off", "NoSuchEnum").Text);
             Assert.Single(enumItem.Values);
         }
@@ -96,7 +99,7 @@ namespace SmartConnector.Tests
                 return created.Last();
             });
 
-            manager.SetValueItemsState(EwsValueStateEnum.Good);
+            manager.EnsureContainerItem("Room1", "Room 1");
             manager.SetValueItemsState(EwsValueStateEnum.Offline);
             Assert.False(Assert.Single(created).IsDisposed);
 

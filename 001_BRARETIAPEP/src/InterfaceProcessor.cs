@@ -42,8 +42,9 @@ namespace BRARETIA.PEP
                     if (IsCancellationRequested)
                         return TerminateLink();
 
-                    // The retry interval is in seconds.
-                    Thread.Sleep(PmsConnectionRetryInterval * 1000);
+                    // The retry interval is in seconds; a made connection goes on at once.
+                    if (!Fias.ConnectionAlive)
+                        Thread.Sleep(PmsConnectionRetryInterval * 1000);
                 }
 
                 // for pms see if we are doing a database swap

@@ -61,9 +61,9 @@ namespace SmartConnector.Utilities.EwsServer
 
             if (item == null)
             {
-                // Returning here skips PutObject, so a pooled adapter used for an add is not
-                // returned to the pool.
-                return tlocalDataAdapter.AddContainerItem(altId, name, description, type, parent);
+                var result = tlocalDataAdapter.AddContainerItem(altId, name, description, type, parent);
+                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                return result;
             }
             // Update existing container
             tlocalDataAdapter.AutoCommit = false;
@@ -110,7 +110,9 @@ namespace SmartConnector.Utilities.EwsServer
 
             if (item == null)
             {
-                return tlocalDataAdapter.AddEnumItem(altId, name, parent);
+                var result = tlocalDataAdapter.AddEnumItem(altId, name, parent);
+                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                return result;
             }
             // Update existing enum
             if (parent != null && item.Parent.AlternateId != parent.AlternateId)
@@ -124,8 +126,8 @@ namespace SmartConnector.Utilities.EwsServer
         }
 
         /// <summary>
-        /// Adds a value to an existing enum and returns the last value in the enum's list after the
-        /// add.
+        /// Adds the value to an existing enum unless the enum already has a value with that number,
+        /// and returns the enum's value for that number.
         /// </summary>
         public EwsEnumItemValue EnsureEnumValueItem(string altId, int value, string text, string enumItemAltId)
         {
@@ -133,19 +135,20 @@ namespace SmartConnector.Utilities.EwsServer
 
             EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
 
-            if (tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumItemAltId) != null)
+            var enumItem = tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumItemAltId);
+            if (enumItem != null)
             {
-                // The adapter goes back to the pool before it is used below, so another caller may
-                // take it at the same time.
+                var result = enumItem.Values.FirstOrDefault(x => x.Value == value) ?? tlocalDataAdapter.ModifyEnumItemAddValue(enumItemAltId, text, value).Values.Last();
                 DataAdapterPool?.PutObject(tlocalDataAdapter);
 
-                return tlocalDataAdapter.ModifyEnumItemAddValue(enumItemAltId, text, value).Values.Last();
+                return result;
             }
 
             Logger.LogTrace("EwsItemManager", $"Could not find specified enum item, therefore, no enum item values were added");
 
             // When the enum is missing, a new empty value object is returned instead of null and
             // nothing is written.
+            DataAdapterPool?.PutObject(tlocalDataAdapter);
             return new EwsEnumItemValue();
         }
 
@@ -160,14 +163,13 @@ namespace SmartConnector.Utilities.EwsServer
             EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
 
             var item = tlocalDataAdapter.ValueItems.FirstOrDefault(x => x.AlternateId == altId);
-            // Looked up up front because it is needed only on the update path to relink the enum.
             var enumItem = tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumId);
 
             if (item == null)
             {
-                // On creation the enum argument is passed as null, so enumId has no effect until a
-                // later update.
-                return tlocalDataAdapter.AddValueItem(altId, name, description, type, writeable, forceable, state, unit, parent, null);
+                var result = tlocalDataAdapter.AddValueItem(altId, name, description, type, writeable, forceable, state, unit, parent, enumItem);
+                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                return result;
             }
             // Update existing value
             tlocalDataAdapter.AutoCommit = false;
@@ -200,9 +202,8 @@ namespace SmartConnector.Utilities.EwsServer
             {
                 item = tlocalDataAdapter.ModifyValueItemUnit(item, unit);
             }
-            // Changes the enum only for items that already have one and only when the target enum
-            // exists.
-            if (item.Enum != null && item.Enum.AlternateId != enumId && enumItem != null)
+            // Changes the enum only when the target enum exists.
+            if (item.Enum?.AlternateId != enumId && enumItem != null)
             {
                 item = tlocalDataAdapter.ModifyValueItemEnum(item, enumItem);
             }
@@ -233,7 +234,9 @@ namespace SmartConnector.Utilities.EwsServer
 
             if (item == null)
             {
-                return tlocalDataAdapter.AddHistoryItem(altId, name, description, valueItem, true, parent);
+                var result = tlocalDataAdapter.AddHistoryItem(altId, name, description, valueItem, true, parent);
+                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                return result;
             }
             // Update existing history
             tlocalDataAdapter.AutoCommit = false;
@@ -273,7 +276,9 @@ namespace SmartConnector.Utilities.EwsServer
 
             if (item == null)
             {
-                return tlocalDataAdapter.AddAlarmItem(altId, name, description, valueItem, alarmTransitionModel, parent);
+                var result = tlocalDataAdapter.AddAlarmItem(altId, name, description, valueItem, alarmTransitionModel, parent);
+                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                return result;
             }
             // Update existing alarm
             tlocalDataAdapter.AutoCommit = false;
@@ -318,7 +323,9 @@ namespace SmartConnector.Utilities.EwsServer
 
             if (item == null)
             {
-                return tlocalDataAdapter.AddAlarmEventType(name, description);
+                var result = tlocalDataAdapter.AddAlarmEventType(name, description);
+                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                return result;
             }
             else if (item.Description != description)
             {
@@ -410,10 +417,12 @@ namespace SmartConnector.Utilities.EwsServer
             }
             catch (System.Data.SqlClient.SqlException)
             {
+                // The adapter goes back with auto-commit on, and the caller sees the error.
+                tlocalDataAdapter.AutoCommit = true;
+                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                throw;
             }
 
-            // Reached after a swallowed SQL error too, so the adapter is still returned with
-            // auto-commit left off.
             DataAdapterPool?.PutObject(tlocalDataAdapter);
         }
 
