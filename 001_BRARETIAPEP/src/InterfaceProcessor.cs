@@ -42,7 +42,7 @@ namespace BRARETIA.PEP
                     if (IsCancellationRequested)
                         return TerminateLink();
 
-                    // The retry interval is in seconds; a made connection goes on at once.
+                    // The retry interval is in seconds.
                     if (!Fias.ConnectionAlive)
                         Thread.Sleep(PmsConnectionRetryInterval * 1000);
                 }
