@@ -42,9 +42,9 @@ namespace SmartConnector.Utilities.EwsServer
         public EwsItemManager()
         { }
 
-        public EwsItemManager(Func<EwsServerDataAdapter> createDataAdapater)
+        public EwsItemManager(Func<EwsServerDataAdapter> createDataAdapter)
         {
-            DataAdapterPool = new ObjectPool<EwsServerDataAdapter>(createDataAdapater);
+            DataAdapterPool = new ObjectPool<EwsServerDataAdapter>(createDataAdapter);
         }
 
         /// <summary>
@@ -55,44 +55,44 @@ namespace SmartConnector.Utilities.EwsServer
         {
             Logger.LogTrace("EwsItemManager", $"EnsureContainerItem - altId: {altId}, name: {name}, description: {description}, type: {type}, parent: {parent.ToJSON()}");
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
-            var item = tlocalDataAdapter.ContainerItems.FirstOrDefault(x => x.AlternateId == altId);
+            var item = localDataAdapter.ContainerItems.FirstOrDefault(x => x.AlternateId == altId);
 
             if (item == null)
             {
-                var result = tlocalDataAdapter.AddContainerItem(altId, name, description, type, parent);
-                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                var result = localDataAdapter.AddContainerItem(altId, name, description, type, parent);
+                DataAdapterPool?.PutObject(localDataAdapter);
                 return result;
             }
             // Update existing container
-            tlocalDataAdapter.AutoCommit = false;
+            localDataAdapter.AutoCommit = false;
 
             if (item.Name != name)
             {
                 // Each Modify call returns the item, which is reassigned so later comparisons see
                 // the updated state.
-                item = tlocalDataAdapter.ModifyContainerItemName(item, name);
+                item = localDataAdapter.ModifyContainerItemName(item, name);
             }
             if (item.Description != description)
             {
-                item = tlocalDataAdapter.ModifyContainerItemDescription(item, description);
+                item = localDataAdapter.ModifyContainerItemDescription(item, description);
             }
             if (item.Type != type)
             {
-                item = tlocalDataAdapter.ModifyContainerItemType(item, type);
+                item = localDataAdapter.ModifyContainerItemType(item, type);
             }
             // A null parent leaves the current parent unchanged rather than moving the item to the
             // root.
             if (parent != null && item.Parent.AlternateId != parent.AlternateId)
             {
-                tlocalDataAdapter.ModifyContainerItemParent(item, parent);
+                localDataAdapter.ModifyContainerItemParent(item, parent);
             }
 
-            tlocalDataAdapter.CommitChanges();
-            tlocalDataAdapter.AutoCommit = true;
+            localDataAdapter.CommitChanges();
+            localDataAdapter.AutoCommit = true;
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
             return item;
         }
@@ -104,23 +104,23 @@ namespace SmartConnector.Utilities.EwsServer
         {
             Logger.LogTrace("EwsItemManager", $"EnsureEnumItem - altId: {altId}, name: {name}, parent: {(parent != null ? parent.AlternateId : "None")}");
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
-            var item = tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == altId);
+            var item = localDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == altId);
 
             if (item == null)
             {
-                var result = tlocalDataAdapter.AddEnumItem(altId, name, parent);
-                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                var result = localDataAdapter.AddEnumItem(altId, name, parent);
+                DataAdapterPool?.PutObject(localDataAdapter);
                 return result;
             }
             // Update existing enum
             if (parent != null && item.Parent.AlternateId != parent.AlternateId)
             {
-                tlocalDataAdapter.ModifyEnumItemParent(item, parent);
+                localDataAdapter.ModifyEnumItemParent(item, parent);
             }
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
             return item;
         }
@@ -133,13 +133,13 @@ namespace SmartConnector.Utilities.EwsServer
         {
             Logger.LogTrace("EwsItemManager", $"EnsureEnumValueItem - Parent enum: {enumItemAltId}, altId: {altId}, value: {value}, text: {text}");
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
-            var enumItem = tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumItemAltId);
+            var enumItem = localDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumItemAltId);
             if (enumItem != null)
             {
-                var result = enumItem.Values.FirstOrDefault(x => x.Value == value) ?? tlocalDataAdapter.ModifyEnumItemAddValue(enumItemAltId, text, value).Values.Last();
-                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                var result = enumItem.Values.FirstOrDefault(x => x.Value == value) ?? localDataAdapter.ModifyEnumItemAddValue(enumItemAltId, text, value).Values.Last();
+                DataAdapterPool?.PutObject(localDataAdapter);
 
                 return result;
             }
@@ -148,7 +148,7 @@ namespace SmartConnector.Utilities.EwsServer
 
             // When the enum is missing, a new empty value object is returned instead of null and
             // nothing is written.
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
             return new EwsEnumItemValue();
         }
 
@@ -160,62 +160,62 @@ namespace SmartConnector.Utilities.EwsServer
         {
             Logger.LogTrace("EwsItemManager", $"EnsureValueItem - altId: {altId}, name: {name}, description: {description}, type: {type}, writeable: {writeable}, forceable: {forceable}, state: {state}, unit: {unit}, enumId: {enumId}, parent: {(parent != null ? parent.AlternateId : "None")}");
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
-            var item = tlocalDataAdapter.ValueItems.FirstOrDefault(x => x.AlternateId == altId);
-            var enumItem = tlocalDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumId);
+            var item = localDataAdapter.ValueItems.FirstOrDefault(x => x.AlternateId == altId);
+            var enumItem = localDataAdapter.EnumItems.FirstOrDefault(x => x.AlternateId == enumId);
 
             if (item == null)
             {
-                var result = tlocalDataAdapter.AddValueItem(altId, name, description, type, writeable, forceable, state, unit, parent, enumItem);
-                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                var result = localDataAdapter.AddValueItem(altId, name, description, type, writeable, forceable, state, unit, parent, enumItem);
+                DataAdapterPool?.PutObject(localDataAdapter);
                 return result;
             }
             // Update existing value
-            tlocalDataAdapter.AutoCommit = false;
+            localDataAdapter.AutoCommit = false;
 
             if (item.Name != name)
             {
-                item = tlocalDataAdapter.ModifyValueItemName(item, name);
+                item = localDataAdapter.ModifyValueItemName(item, name);
             }
             if (item.Description != description)
             {
-                item = tlocalDataAdapter.ModifyValueItemDescription(item, description);
+                item = localDataAdapter.ModifyValueItemDescription(item, description);
             }
             if (item.Type != type)
             {
-                item = tlocalDataAdapter.ModifyValueItemType(item, type);
+                item = localDataAdapter.ModifyValueItemType(item, type);
             }
             if (item.Writeable != writeable)
             {
-                item = tlocalDataAdapter.ModifyValueItemWriteable(item, writeable);
+                item = localDataAdapter.ModifyValueItemWriteable(item, writeable);
             }
             if (item.Forceable != forceable)
             {
-                item = tlocalDataAdapter.ModifyValueItemForceable(item, forceable);
+                item = localDataAdapter.ModifyValueItemForceable(item, forceable);
             }
             if (item.State != state)
             {
-                item = tlocalDataAdapter.ModifyValueItemState(item, state);
+                item = localDataAdapter.ModifyValueItemState(item, state);
             }
             if (item.Unit != unit)
             {
-                item = tlocalDataAdapter.ModifyValueItemUnit(item, unit);
+                item = localDataAdapter.ModifyValueItemUnit(item, unit);
             }
             // Changes the enum only when the target enum exists.
             if (item.Enum?.AlternateId != enumId && enumItem != null)
             {
-                item = tlocalDataAdapter.ModifyValueItemEnum(item, enumItem);
+                item = localDataAdapter.ModifyValueItemEnum(item, enumItem);
             }
             if (parent != null && item.Parent.AlternateId != parent.AlternateId)
             {
-                item = tlocalDataAdapter.ModifyValueItemParent(item, parent);
+                item = localDataAdapter.ModifyValueItemParent(item, parent);
             }
 
-            tlocalDataAdapter.CommitChanges();
-            tlocalDataAdapter.AutoCommit = true;
+            localDataAdapter.CommitChanges();
+            localDataAdapter.AutoCommit = true;
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
             return item;
         }
@@ -228,36 +228,36 @@ namespace SmartConnector.Utilities.EwsServer
         {
             Logger.LogTrace("EwsItemManager", $"EnsureHistoryItem - altId: {altId}, name: {name}, description: {description}, valueItem: {(valueItem != null ? valueItem.AlternateId : "None")}, parent: {(parent != null ? parent.AlternateId : "None")}");
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
-            var item = tlocalDataAdapter.HistoryItems.FirstOrDefault(x => x.AlternateId == altId);
+            var item = localDataAdapter.HistoryItems.FirstOrDefault(x => x.AlternateId == altId);
 
             if (item == null)
             {
-                var result = tlocalDataAdapter.AddHistoryItem(altId, name, description, valueItem, true, parent);
-                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                var result = localDataAdapter.AddHistoryItem(altId, name, description, valueItem, true, parent);
+                DataAdapterPool?.PutObject(localDataAdapter);
                 return result;
             }
             // Update existing history
-            tlocalDataAdapter.AutoCommit = false;
+            localDataAdapter.AutoCommit = false;
 
             if (item.Name != name)
             {
-                item = tlocalDataAdapter.ModifyHistoryItemName(item, name);
+                item = localDataAdapter.ModifyHistoryItemName(item, name);
             }
             if (item.Description != description)
             {
-                item = tlocalDataAdapter.ModifyHistoryItemDescription(item, description);
+                item = localDataAdapter.ModifyHistoryItemDescription(item, description);
             }
             if (parent != null && item.Parent.AlternateId != parent.AlternateId)
             {
-                tlocalDataAdapter.ModifyHistoryItemParent(item, parent);
+                localDataAdapter.ModifyHistoryItemParent(item, parent);
             }
 
-            tlocalDataAdapter.CommitChanges();
-            tlocalDataAdapter.AutoCommit = true;
+            localDataAdapter.CommitChanges();
+            localDataAdapter.AutoCommit = true;
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
             return item;
         }
@@ -270,36 +270,36 @@ namespace SmartConnector.Utilities.EwsServer
         {
             Logger.LogTrace("EwsItemManager", $"EnsureAlarmItem - altId: {altId}, name: {name}, description: {description}, valueItem: {(valueItem != null ? valueItem.AlternateId : "None")}, parent: {(parent != null ? parent.AlternateId : "None")}, alarmTransitionModel: {alarmTransitionModel}");
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
-            var item = tlocalDataAdapter.AlarmItems.FirstOrDefault(x => x.AlternateId == altId);
+            var item = localDataAdapter.AlarmItems.FirstOrDefault(x => x.AlternateId == altId);
 
             if (item == null)
             {
-                var result = tlocalDataAdapter.AddAlarmItem(altId, name, description, valueItem, alarmTransitionModel, parent);
-                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                var result = localDataAdapter.AddAlarmItem(altId, name, description, valueItem, alarmTransitionModel, parent);
+                DataAdapterPool?.PutObject(localDataAdapter);
                 return result;
             }
             // Update existing alarm
-            tlocalDataAdapter.AutoCommit = false;
+            localDataAdapter.AutoCommit = false;
 
             if (item.Name != name)
             {
-                item = tlocalDataAdapter.ModifyAlarmItemName(item, name);
+                item = localDataAdapter.ModifyAlarmItemName(item, name);
             }
             if (item.Description != description)
             {
-                item = tlocalDataAdapter.ModifyAlarmItemDescription(item, description);
+                item = localDataAdapter.ModifyAlarmItemDescription(item, description);
             }
             if (parent != null && item.Parent.AlternateId != parent.AlternateId)
             {
-                item = tlocalDataAdapter.ModifyAlarmItemParent(item, parent);
+                item = localDataAdapter.ModifyAlarmItemParent(item, parent);
             }
 
-            tlocalDataAdapter.CommitChanges();
-            tlocalDataAdapter.AutoCommit = true;
+            localDataAdapter.CommitChanges();
+            localDataAdapter.AutoCommit = true;
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
             return item;
         }
@@ -308,7 +308,7 @@ namespace SmartConnector.Utilities.EwsServer
         /// Evaluated on every read, so each use calls EnsureAlarmEventType and takes its own
         /// adapter.
         /// </summary>
-        private EwsAlarmEventType _defaultAlarmEventType => EnsureAlarmEventType("Default AlarmEvent Type", "Default Alarm Event Type");
+        private EwsAlarmEventType DefaultAlarmEventType => EnsureAlarmEventType("Default AlarmEvent Type", "Default Alarm Event Type");
 
         /// <summary>
         /// Alarm event types are matched by name, not by an alternate id.
@@ -317,22 +317,22 @@ namespace SmartConnector.Utilities.EwsServer
         {
             Logger.LogTrace("EwsItemManager", $"EnsureAlarmEventType - name: {name}, description: {description}");
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
-            var item = tlocalDataAdapter.AlarmEventTypes.FirstOrDefault(x => x.Name == name);
+            var item = localDataAdapter.AlarmEventTypes.FirstOrDefault(x => x.Name == name);
 
             if (item == null)
             {
-                var result = tlocalDataAdapter.AddAlarmEventType(name, description);
-                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                var result = localDataAdapter.AddAlarmEventType(name, description);
+                DataAdapterPool?.PutObject(localDataAdapter);
                 return result;
             }
             else if (item.Description != description)
             {
-                item = tlocalDataAdapter.ModifyAlarmEventTypeDescription(item, description);
+                item = localDataAdapter.ModifyAlarmEventTypeDescription(item, description);
             }
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
             return item;
         }
@@ -349,7 +349,7 @@ namespace SmartConnector.Utilities.EwsServer
                 return alarmItem;
             }
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
             EwsAlarmItem result;
 
@@ -360,20 +360,20 @@ namespace SmartConnector.Utilities.EwsServer
                 case EwsAlarmStateEnum.Acknowledged:
                     // Without a type the default event type is used, which is created on the
                     // server if it does not exist yet.
-                    result = tlocalDataAdapter.AcknowledgeAlarmItem(alarmItem, message, type ?? _defaultAlarmEventType, priority);
+                    result = localDataAdapter.AcknowledgeAlarmItem(alarmItem, message, type ?? DefaultAlarmEventType, priority);
                     break;
                 case EwsAlarmStateEnum.Active:
-                    result = tlocalDataAdapter.ActivateAlarmItem(alarmItem, message, type ?? _defaultAlarmEventType, priority);
+                    result = localDataAdapter.ActivateAlarmItem(alarmItem, message, type ?? DefaultAlarmEventType, priority);
                     break;
                 case EwsAlarmStateEnum.Ready:
-                    result = tlocalDataAdapter.ResetAlarmItem(alarmItem, message, type ?? _defaultAlarmEventType, priority);
+                    result = localDataAdapter.ResetAlarmItem(alarmItem, message, type ?? DefaultAlarmEventType, priority);
                     break;
                 default:
-                    result = tlocalDataAdapter.ModifyAlarmItemState(alarmItem, state, message, type: type ?? _defaultAlarmEventType, priority: priority);
+                    result = localDataAdapter.ModifyAlarmItemState(alarmItem, state, message, type: type ?? DefaultAlarmEventType, priority: priority);
                     break;
             }
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
             return result;
         }
@@ -384,46 +384,46 @@ namespace SmartConnector.Utilities.EwsServer
         /// </summary>
         public void DeleteSubscriptionNotifications(IEnumerable<EwsSubscription> subscriptions = null)
         {
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
             try
             {
                 Logger.LogTrace("EwsItemManager", $"DeleteSubscriptionNotifications");
 
-                tlocalDataAdapter.AutoCommit = false;
+                localDataAdapter.AutoCommit = false;
 
                 if (subscriptions == null)
                 {
                     // Materialised before the deletes so the server collection is not enumerated
                     // while it changes.
-                    subscriptions = tlocalDataAdapter.Subscriptions.ToList();
+                    subscriptions = localDataAdapter.Subscriptions.ToList();
                 }
 
                 // Listed once so the count check and the filter below do not enumerate the source
                 // again.
-                var tsubscriptions = subscriptions as IList<EwsSubscription> ?? subscriptions.ToList();
-                foreach (var tsubscription in tsubscriptions)
+                var subscriptionList = subscriptions as IList<EwsSubscription> ?? subscriptions.ToList();
+                foreach (var subscription in subscriptionList)
                 {
-                    tlocalDataAdapter.DeleteNotifications(tsubscription);
+                    localDataAdapter.DeleteNotifications(subscription);
                 }
                 // An empty list skips the subscription delete call entirely.
-                if (tsubscriptions.Count > 0)
+                if (subscriptionList.Count > 0)
                 {
-                    tlocalDataAdapter.DeleteSubscription(tsubscriptions.Where(a => a.Status != EwsSubscriptionStatusEnum.Connected).ToList());
+                    localDataAdapter.DeleteSubscription(subscriptionList.Where(a => a.Status != EwsSubscriptionStatusEnum.Connected).ToList());
                 }
 
-                tlocalDataAdapter.CommitChanges();
-                tlocalDataAdapter.AutoCommit = true;
+                localDataAdapter.CommitChanges();
+                localDataAdapter.AutoCommit = true;
             }
             catch (System.Data.SqlClient.SqlException)
             {
                 // The adapter goes back with auto-commit on, and the caller sees the error.
-                tlocalDataAdapter.AutoCommit = true;
-                DataAdapterPool?.PutObject(tlocalDataAdapter);
+                localDataAdapter.AutoCommit = true;
+                DataAdapterPool?.PutObject(localDataAdapter);
                 throw;
             }
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
         }
 
         /// <summary>
@@ -432,15 +432,15 @@ namespace SmartConnector.Utilities.EwsServer
         /// </summary>
         public void SetValueItemsState(EwsValueStateEnum valueState, IEnumerable<EwsContainerItem> containerItems = null)
         {
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
-            tlocalDataAdapter.AutoCommit = false;
+            localDataAdapter.AutoCommit = false;
 
             if (containerItems == null)
             {
-                foreach (var valueItem in tlocalDataAdapter.ValueItems.ToList())
+                foreach (var valueItem in localDataAdapter.ValueItems.ToList())
                 {
-                    tlocalDataAdapter.ModifyValueItemState(valueItem.AlternateId, valueState);
+                    localDataAdapter.ModifyValueItemState(valueItem.AlternateId, valueState);
                 }
             }
             else
@@ -449,14 +449,14 @@ namespace SmartConnector.Utilities.EwsServer
                 {
                     foreach (var valueItem in containerItem.ValueItems.ToList())
                     {
-                        tlocalDataAdapter.ModifyValueItemState(valueItem.AlternateId, valueState);
+                        localDataAdapter.ModifyValueItemState(valueItem.AlternateId, valueState);
                     }
                 }
             }
-            tlocalDataAdapter.CommitChanges();
-            tlocalDataAdapter.AutoCommit = true;
+            localDataAdapter.CommitChanges();
+            localDataAdapter.AutoCommit = true;
 
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
         }
 
@@ -464,12 +464,12 @@ namespace SmartConnector.Utilities.EwsServer
         {
             Logger.LogTrace("EwsItemManager", $"SetValueItemValue - altId: {altId}, value: {value}, state: {valueState}");
 
-            EwsServerDataAdapter tlocalDataAdapter = DataAdapter;
+            EwsServerDataAdapter localDataAdapter = DataAdapter;
 
             // The dynamic cast makes the overload of ModifyValueItemValue be picked at run time
             // from the value's actual type; a type with no matching overload throws then.
-            var result = tlocalDataAdapter.ModifyValueItemValue(altId, (dynamic)value, valueState);
-            DataAdapterPool?.PutObject(tlocalDataAdapter);
+            var result = localDataAdapter.ModifyValueItemValue(altId, (dynamic)value, valueState);
+            DataAdapterPool?.PutObject(localDataAdapter);
 
             return result;
         }
