@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Threading;
 using Mongoose.Common;
@@ -13,8 +14,8 @@ namespace BRARETIA.PEP
     /// </summary>
     public class InterfaceProcessor : FiasProtocol.InterfaceProcessorBase
     {
-        [System.ComponentModel.DataAnnotations.Required]
-        [System.ComponentModel.DefaultValue(36002)]
+        [Required]
+        [DefaultValue(36002)]
         public int PortNumber { get; set; }
 
         public InterfaceProcessor()

@@ -1,3 +1,4 @@
+using Mongoose.Common;
 using Mongoose.Common.Attributes;
 using Mongoose.Ews.Server.Data;
 using SmartConnector.Utilities.EwsServer;
@@ -35,7 +36,7 @@ namespace SmartConnector.Utilities.Maintenance
                 {
                     // A failed connect is logged rather than thrown, letting CreateEwsServer
                     // supply an adapter instead.
-                    SxL.Common.Logger.LogError(Mongoose.Common.LogCategory.Processor, ex);
+                    Logger.LogError(LogCategory.Processor, ex);
                 }
 
                 // Base CreateEwsServer returns null, so without an override a failed connect
